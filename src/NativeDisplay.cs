@@ -462,7 +462,7 @@ namespace Quavilor.SecondScreen.Display
     }
 
     [Flags()]
-    internal enum DispChangeField : uint
+    internal enum Fields : uint
     {
         /// <summary>
         /// Bits for DEVMODE's field mask that name which of its members a change should use; for
@@ -478,9 +478,9 @@ namespace Quavilor.SecondScreen.Display
 
     internal struct DisplayConfigTargetBaseType
     {
-        private DisplayConfigDeviceInfoHeader header;
+        public DisplayConfigDeviceInfoHeader Header;
 
-        private DisplayConfigVideoOutputTechnology baseOutputTechnology;
+        public DisplayConfigVideoOutputTechnology OutputTechnology;
     }
 
     internal struct DisplayConfig2DRegion
@@ -538,5 +538,115 @@ namespace Quavilor.SecondScreen.Display
     {
         public int x;
         public int y;
+    }
+
+    internal enum DisplayError
+    {
+        ErrorSuccess = 0
+    }
+
+    /// <summary>
+    /// Return values of ChangeDisplaySettings and ChangeDisplaySettingsEx.
+    /// </summary>
+    internal enum DisplayChangeResult
+    {
+        DISP_CHANGE_SUCCESSFUL = 0,
+        DISP_CHANGE_FAILED = -1,
+        DISP_CHANGE_BADMODE = -2
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+    internal struct DisplayConfigSourceDeviceName
+    {
+        public DisplayConfigDeviceInfoHeader Header;
+
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = NativeDisplay.CCHDEVICENAME)]
+        public string ViewGdiDeviceName;
+    }
+
+    internal struct DisplayConfigPathTargetInfo
+    {
+        public LUID adapterId;
+        public uint id;
+        public uint modeInfoIdx;
+        public DisplayConfigVideoOutputTechnology outputTechnology;
+        public DisplayConfigRotation rotation;
+        public DisplayConfigScaling scaling;
+        public DisplayConfigRational refreshRate;
+        public DisplayConfigScanLineOrdering scanLineOrdering;
+        public bool targetAvailable;
+        public DisplayConfigTargetStatus statusFlags;
+    }
+
+    internal struct DisplayConfigVideoSignalInfo
+    {
+        public ulong pixelRate;
+        public DisplayConfigRational hSyncFreq;
+        public DisplayConfigRational vSyncFreq;
+        public DisplayConfig2DRegion activeSize;
+        public DisplayConfig2DRegion totalSize;
+        public uint videoStandard;
+        public DisplayConfigScanLineOrdering scanLineOrdering;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+    internal struct DISPLAY_DEVICE
+    {
+        public int cb;
+
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string DeviceName;
+
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+        public string DeviceString;
+
+        public uint StateFlags;
+
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+        public string DeviceID;
+
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+        public string DeviceKey;
+    }
+
+    /// <summary>
+    /// The display form of the native DEVMODE; the union after dmFields holds the position and
+    /// orientation members that displays use.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+    internal struct DEVMODE
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = NativeDisplay.CCHDEVICENAME)]
+        public string dmDeviceName;
+        public short dmSpecVersion;
+        public short dmDriverVersion;
+        public short dmSize;
+        public short dmDriverExtra;
+        public int dmFields;
+        public int dmPositionX;
+        public int dmPositionY;
+        public int dmDisplayOrientation;
+        public int dmDisplayFixedOutput;
+        public short dmColor;
+        public short dmDuplex;
+        public short dmYResolution;
+        public short dmTTOption;
+        public short dmCollate;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = NativeDisplay.CCHFORMNAME)]
+        public string dmFormName;
+        public short dmLogPixels;
+        public int dmBitsPerPel;
+        public int dmPelsWidth;
+        public int dmPelsHeight;
+        public int dmDisplayFlags;
+        public int dmDisplayFrequency;
+        public int dmICMMethod;
+        public int dmICMIntent;
+        public int dmMediaType;
+        public int dmDitherType;
+        public int dmReserved1;
+        public int dmReserved2;
+        public int dmPanningWidth;
+        public int dmPanningHeight;
     }
 }
