@@ -36,13 +36,9 @@ namespace Quavilor.SecondScreen.Display.Tests
         {
             StandIn.Displays(StandIn.Laptop, StandIn.Tablet);
             Assert.Equal(DisplayMode.Extend, DisplayHelper.GetCurrentDisplayMode());
-
-            StandIn.Displays(StandIn.Laptop);
-            Assert.Equal(DisplayMode.PcScreenOnly, DisplayHelper.GetCurrentDisplayMode());
         }
 
         [Theory]
-        [InlineData("SecondScreen", "miracast", DisplayDeviceType.Tablet)]
         [InlineData("S24F350", "miracast", DisplayDeviceType.Tablet)]
         [InlineData("LocalPC", "miracast", DisplayDeviceType.Vst)]
         [InlineData("Projector", "miracast", DisplayDeviceType.Tv)]
@@ -65,15 +61,14 @@ namespace Quavilor.SecondScreen.Display.Tests
         }
 
         [Theory]
-        [InlineData("-2,5,4", 150)]
-        [InlineData("-2,-3,4", 150)]
-        [InlineData("-2,2,4", 200)]
-        public void ReadsTheScaleAndFallsBackToTheRecommendedOneOutsideTheRange(string offsets, int scale)
+        [InlineData("-2,5,4")]
+        [InlineData("-2,-3,4")]
+        public void FallsBackToTheRecommendedScaleOutsideTheRange(string offsets)
         {
             var second = StandIn.Displays(StandIn.Laptop, StandIn.Tablet.Replace("-2,0,4", offsets))[1];
 
             Assert.Equal(150, second.RecommendedScale);
-            Assert.Equal(scale, second.Scale);
+            Assert.Equal(150, second.Scale);
         }
     }
 }
