@@ -95,21 +95,21 @@ typedef struct {
 } devmode_t;
 
 typedef struct { int width, height, rate; } res_t;
+typedef struct { int width, height, x, y, orientation; } setting_t;
 typedef struct {
     char name[64], monitor_id[64];
     uint32_t tech;
     unsigned product;
-    int width, height, rate, x, y, orientation; /* width and height as the orientation shows them */
+    setting_t now, held;                  /* width and height as the orientation shows them */
+    int rate;
     res_t modes[64];
     int mode_count, preferred_width, preferred_height, scale_min, scale_current, scale_max;
     int active;
-    int held, held_primary, held_width, held_height, held_x, held_y, held_orientation;
+    int is_held, held_primary;
 } display_t;
 
 static display_t displays[16];
 static int display_count, loaded, primary, cloned;
-
-static void *here(void) { return (void *)here; }
 
 int winstub_reset(const char *path)
 {
@@ -118,7 +118,7 @@ int winstub_reset(const char *path)
     Dl_info info;
 
     if (!path) path = getenv("WINSTUB_DISPLAYS");
-    if (!path && dladdr(here(), &info) && info.dli_fname) {
+    if (!path && dladdr((void *)winstub_reset, &info) && info.dli_fname) {
         snprintf(fallback, sizeof fallback, "%s", info.dli_fname);
         char *slash = strrchr(fallback, '/');
         strcpy(slash ? slash + 1 : fallback, "displays.txt");
@@ -131,13 +131,13 @@ int winstub_reset(const char *path)
         display_t *d = &displays[display_count];
         memset(d, 0, sizeof *d);
         if (line[0] == '#' || sscanf(line, "%63s %31s %u %63s %d %d %d %d %d %d %1023s %dx%d %d,%d,%d",
-                d->name, tech, &d->product, d->monitor_id, &d->width, &d->height, &d->rate, &d->x, &d->y,
-                &d->orientation, modes, &d->preferred_width, &d->preferred_height,
+                d->name, tech, &d->product, d->monitor_id, &d->now.width, &d->now.height, &d->rate, &d->now.x, &d->now.y,
+                &d->now.orientation, modes, &d->preferred_width, &d->preferred_height,
                 &d->scale_min, &d->scale_current, &d->scale_max) != 16)
             continue;
         d->tech = !strcmp(tech, "internal") ? TECH_INTERNAL : !strcmp(tech, "hdmi") ? 5
             : !strcmp(tech, "displayport") ? 10 : !strcmp(tech, "miracast") ? 15 : (uint32_t)strtoul(tech, NULL, 0);
-        d->orientation /= 90;
+        d->now.orientation /= 90;
         for (char *m = strtok(modes, ","); m && d->mode_count < 64; m = strtok(NULL, ",")) {
             res_t *r = &d->modes[d->mode_count];
             if (sscanf(m, "%dx%d@%d", &r->width, &r->height, &r->rate) == 3) d->mode_count++;
@@ -227,11 +227,11 @@ int QueryDisplayConfig(uint32_t flags, int *path_count, path_t *paths, int *mode
             s->type = 1;
             s->id = source;
             s->adapter.low = ADAPTER_LOW;
-            s->u.source.width = displays[source].width;
-            s->u.source.height = displays[source].height;
+            s->u.source.width = displays[source].now.width;
+            s->u.source.height = displays[source].now.height;
             s->u.source.format = 4;
-            s->u.source.x = displays[source].x;
-            s->u.source.y = displays[source].y;
+            s->u.source.x = displays[source].now.x;
+            s->u.source.y = displays[source].now.y;
             source_mode = m++;
             if (cloned) shared = source_mode;
         }
@@ -240,8 +240,8 @@ int QueryDisplayConfig(uint32_t flags, int *path_count, path_t *paths, int *mode
         t->type = 2;
         t->id = TARGET_ID_BASE + i;
         t->adapter.low = ADAPTER_LOW;
-        t->u.target.active_cx = t->u.target.total_cx = d->width;
-        t->u.target.active_cy = t->u.target.total_cy = d->height;
+        t->u.target.active_cx = t->u.target.total_cx = d->now.width;
+        t->u.target.active_cy = t->u.target.total_cy = d->now.height;
         t->u.target.vsync = (rational_t){ d->rate, 1 };
         t->u.target.scanline = 1;
         path_t *path = &paths[p++];
@@ -251,7 +251,7 @@ int QueryDisplayConfig(uint32_t flags, int *path_count, path_t *paths, int *mode
         path->target.id = t->id;
         path->target.mode_idx = m++;
         path->target.tech = d->tech;
-        path->target.rotation = d->orientation + 1;
+        path->target.rotation = d->now.orientation + 1;
         path->target.scaling = 1;
         path->target.refresh = (rational_t){ d->rate, 1 };
         path->target.scanline = 1;
@@ -334,33 +334,24 @@ int EnumDisplaySettings(const char *name, int mode, devmode_t *dm)
     snprintf(dm->device_name, sizeof dm->device_name, "%s", name);
     dm->size = sizeof *dm;
     dm->bits_per_pel = 32;
-    dm->orientation = d->orientation;
+    dm->orientation = d->now.orientation;
     if (mode < 0) {
         if (!d->active) return 0;
         dm->fields = DM_BITSPERPEL | DM_PELSWIDTH | DM_PELSHEIGHT | DM_DISPLAYFREQUENCY | DM_POSITION | DM_DISPLAYORIENTATION;
-        dm->width = d->width;
-        dm->height = d->height;
+        dm->width = d->now.width;
+        dm->height = d->now.height;
         dm->frequency = d->rate;
-        dm->x = d->x;
-        dm->y = d->y;
+        dm->x = d->now.x;
+        dm->y = d->now.y;
         return 1;
     }
     if (mode >= d->mode_count) return 0;
     const res_t *r = &d->modes[mode];
     dm->fields = DM_BITSPERPEL | DM_PELSWIDTH | DM_PELSHEIGHT | DM_DISPLAYFREQUENCY | DM_DISPLAYORIENTATION;
-    dm->width = d->orientation % 2 ? r->height : r->width;
-    dm->height = d->orientation % 2 ? r->width : r->height;
+    dm->width = d->now.orientation % 2 ? r->height : r->width;
+    dm->height = d->now.orientation % 2 ? r->width : r->height;
     dm->frequency = r->rate;
     return 1;
-}
-
-static void apply(display_t *d, int width, int height, int x, int y, int orientation)
-{
-    d->width = width;
-    d->height = height;
-    d->x = x;
-    d->y = y;
-    d->orientation = orientation;
 }
 
 int ChangeDisplaySettingsEx(const char *name, devmode_t *dm, void *hwnd, uint32_t flags, void *param)
@@ -370,30 +361,28 @@ int ChangeDisplaySettingsEx(const char *name, devmode_t *dm, void *hwnd, uint32_
     if (!name && !dm) {
         for (int i = 0; i < display_count; i++) {
             d = &displays[i];
-            if (!d->held) continue;
-            apply(d, d->held_width, d->held_height, d->held_x, d->held_y, d->held_orientation);
+            if (!d->is_held) continue;
+            d->now = d->held;
             if (d->held_primary) primary = i;
-            d->held = d->held_primary = 0;
+            d->is_held = d->held_primary = 0;
         }
         return DISP_CHANGE_SUCCESSFUL;
     }
     if (!(d = by_gdi(name)) || !d->active || !dm) return DISP_CHANGE_FAILED;
-    int width = d->held ? d->held_width : d->width, height = d->held ? d->held_height : d->height;
-    int x = d->held ? d->held_x : d->x, y = d->held ? d->held_y : d->y;
-    int orientation = d->held ? d->held_orientation : d->orientation;
-    if (dm->fields & DM_PELSWIDTH) width = dm->width;
-    if (dm->fields & DM_PELSHEIGHT) height = dm->height;
-    if (dm->fields & DM_POSITION) x = dm->x, y = dm->y;
-    if (dm->fields & DM_DISPLAYORIENTATION) orientation = dm->orientation;
-    if (!offered(d, width, height, orientation)) return DISP_CHANGE_BADMODE;
+    setting_t to = d->is_held ? d->held : d->now;
+    if (dm->fields & DM_PELSWIDTH) to.width = dm->width;
+    if (dm->fields & DM_PELSHEIGHT) to.height = dm->height;
+    if (dm->fields & DM_POSITION) to.x = dm->x, to.y = dm->y;
+    if (dm->fields & DM_DISPLAYORIENTATION) to.orientation = dm->orientation;
+    if (!offered(d, to.width, to.height, to.orientation)) return DISP_CHANGE_BADMODE;
     if (flags & CDS_TEST) return DISP_CHANGE_SUCCESSFUL;
     if (flags & CDS_NORESET) {
-        d->held = 1;
+        d->is_held = 1;
         d->held_primary |= !!(flags & CDS_SET_PRIMARY);
-        d->held_width = width, d->held_height = height, d->held_x = x, d->held_y = y, d->held_orientation = orientation;
+        d->held = to;
         return DISP_CHANGE_SUCCESSFUL;
     }
-    apply(d, width, height, x, y, orientation);
+    d->now = to;
     if (flags & CDS_SET_PRIMARY) primary = d - displays;
     return DISP_CHANGE_SUCCESSFUL;
 }
@@ -423,13 +412,13 @@ int SetDisplayConfig(int path_count, const path_t *paths, int mode_count, const 
     if (flags & SDC_USE_SUPPLIED_DISPLAY_CONFIG) return ERROR_SUCCESS;
     /* A topology lays the active displays out side by side from the primary one at (0, 0). */
     cloned = !!(flags & SDC_TOPOLOGY_CLONE);
-    int x = displays[primary].width;
-    displays[primary].x = displays[primary].y = 0;
+    int x = displays[primary].now.width;
+    displays[primary].now.x = displays[primary].now.y = 0;
     for (int i = 0; i < display_count; i++) {
         if (i == primary || !displays[i].active) continue;
-        displays[i].x = cloned ? 0 : x;
-        displays[i].y = 0;
-        x += displays[i].width;
+        displays[i].now.x = cloned ? 0 : x;
+        displays[i].now.y = 0;
+        x += displays[i].now.width;
     }
     return ERROR_SUCCESS;
 }
