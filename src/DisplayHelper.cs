@@ -23,6 +23,8 @@ namespace Quavilor.SecondScreen.Display
         private static DisplayConfigTopologyId currentTopology = DisplayConfigTopologyId.ForceUint32;
         private static DisplayConfigPathInfo[] pathInfos;
         private static DisplayConfigModeInfo[] modeInfos;
+        // The paths of the listed monitors, in the order of their monitor numbers.
+        private static readonly List<DisplayConfigPathInfo> monitorPathInfos = new List<DisplayConfigPathInfo>();
 
         internal static DisplayConfigPathInfo secondScreenPathInfo;
 
@@ -184,6 +186,7 @@ namespace Quavilor.SecondScreen.Display
 
             var monitors = new List<DisplayMonitorInfo>();
             InitializeDisplayConfig();
+            monitorPathInfos.Clear();
 
             var monitorNumber = 1;
             foreach (var item in pathInfos)
@@ -200,6 +203,7 @@ namespace Quavilor.SecondScreen.Display
                 monitor.MonitorNumber = monitorNumber++;
 
                 monitors.Add(monitor);
+                monitorPathInfos.Add(pathInfo);
                 diag.Log.Write($"MonitorNumber = {monitor.MonitorNumber}, " +
                     "MonitorName = " + monitor.MonitorName + ", " +
                     $"Resolution = {monitor.Resolution.Width} x {monitor.Resolution.Height}, " +
@@ -254,7 +258,7 @@ namespace Quavilor.SecondScreen.Display
             var sortedDisplayConfigPathInfos = new List<DisplayConfigPathInfo>();
 
             var displayConfigPathInfos = pathInfos.ToList().OrderByDescending(x => x.targetInfo.outputTechnology);
-            var secondScreenConfigPathInfo = default(DisplayConfigPathInfo);
+            var secondScreenConfigPathInfos = new List<DisplayConfigPathInfo>();
 
             foreach (var item in displayConfigPathInfos)
             {
@@ -263,7 +267,7 @@ namespace Quavilor.SecondScreen.Display
                 // 두번째 화면은 제일 마지막으로 처리한다.
                 if (displayConfigPathInfo.targetInfo.outputTechnology == DisplayConfigVideoOutputTechnology.Miracast)
                 {
-                    secondScreenConfigPathInfo = displayConfigPathInfo;
+                    secondScreenConfigPathInfos.Add(displayConfigPathInfo);
                 }
                 else
                 {
@@ -271,10 +275,7 @@ namespace Quavilor.SecondScreen.Display
                 }
             }
 
-            if (!secondScreenConfigPathInfo.Equals(default(DisplayConfigPathInfo)))
-            {
-                sortedDisplayConfigPathInfos.Add(secondScreenConfigPathInfo);
-            }
+            sortedDisplayConfigPathInfos.AddRange(secondScreenConfigPathInfos);
 
             pathInfos = sortedDisplayConfigPathInfos.ToArray();
         }
@@ -556,7 +557,7 @@ namespace Quavilor.SecondScreen.Display
 
             try
             {
-                DisplaySettings updateDisplaySettings = new DisplaySettings(pathInfos[monitorNumber - 1], false);
+                DisplaySettings updateDisplaySettings = new DisplaySettings(monitorPathInfos[monitorNumber - 1], false);
                 updateDisplaySettings.ChangePosition(position);
             }
             catch (Exception ex)
@@ -617,6 +618,8 @@ namespace Quavilor.SecondScreen.Display
 
                 secondDisplaySettings.UpdateSettings();
 
+                // Read the paths and modes again, so the new topology, primary and positions are the ones applied below
+                InitializeDisplayConfig();
 
                 diag.Log.Write($"SecondScreen Path ID = {secondScreenPathInfo.targetInfo.id}");
 

@@ -119,7 +119,7 @@ namespace Quavilor.SecondScreen.Display
         private List<DEVMODE> GetSupportedDisplaySettings()
         {
             List<DEVMODE> setting = new List<DEVMODE>();
-            int index = 1;
+            int index = 0;
             DEVMODE devmode = new DEVMODE();
             while (NativeDisplay.EnumDisplaySettings(ViewGdiDeviceName, index, ref devmode))
             {
@@ -153,6 +153,7 @@ namespace Quavilor.SecondScreen.Display
                 return false;
             }
 
+            Orientation = targetOrientation;
             return true;
         }
 

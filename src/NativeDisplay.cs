@@ -97,6 +97,18 @@ namespace Quavilor.SecondScreen.Display
             [Out] DisplayConfigModeInfo[] modeInfoArray,
             ref DisplayConfigTopologyId currentTopologyId);
 
+        /// <summary>
+        /// Only DatabaseCurrent reports a topology: AllPaths and OnlyActivePaths pass IntPtr.Zero for it.
+        /// </summary>
+        [DllImport("User32.dll", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
+        public static extern int QueryDisplayConfig(
+            QueryDisplayFlags flags,
+            ref int numPathArrayElements,
+            [Out] DisplayConfigPathInfo[] pathInfoArray,
+            ref int modeInfoArrayElements,
+            [Out] DisplayConfigModeInfo[] modeInfoArray,
+            IntPtr currentTopologyId);
+
         [DllImport("User32.dll", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
         public static extern int GetDisplayConfigBufferSizes(
             QueryDisplayFlags flags,

@@ -147,8 +147,12 @@ namespace Quavilor.SecondScreen.Display
             request.Header.Type = DisplayConfigDeviceInfoType.DISPLAYCONFIG_DEVICE_INFO_GET_SCALE;
 
             var result = NativeDisplay.DisplayConfigGetDeviceInfo(ref request);
-            // The return code is only logged, and the struct is returned whatever the result.
             Log.Write("error = " + result);
+            if (result != NativeDisplay.ERROR_SUCCESS)
+            {
+                // UpdateScaleSettings catches this, so the scale properties keep their defaults.
+                throw new InvalidOperationException("error = " + result);
+            }
 
             Log.Write(Invariant($"CurrentScale = {request.CurrentScale}, MinScale = {request.MinScale}, MaxScale = {request.MaxScale}"));
             return request;

@@ -10,7 +10,8 @@
  * display a line (# starts a comment):
  *   name technology edid-product monitor-id width height rate x y orientation modes preferred scale
  * technology is internal, hdmi, displayport, miracast or a number; orientation in degrees; modes a
- * comma list of WxH@RATE (landscape); preferred WxH; scale the offsets min,current,max.
+ * comma list of WxH@RATE (landscape); preferred WxH; scale the offsets min,current,max, left out
+ * where the source can't be scaled.
  * winstub_reset(path) loads another file and starts over; winstub_set_console_display_state(state)
  * reports a console display change to the registered callbacks.
  */
@@ -44,6 +45,7 @@
 #define SDC_USE_SUPPLIED_DISPLAY_CONFIG 0x20
 #define SDC_APPLY 0x80
 #define PATH_ACTIVE 0x1
+#define QDC_DATABASE_CURRENT 0x4
 #define TECH_INTERNAL 0x80000000u
 #define DEVICE_NOTIFY_CALLBACK 0x2
 #define PBT_POWERSETTINGCHANGE 0x8013
@@ -104,7 +106,7 @@ typedef struct {
     int rate;
     res_t modes[64];
     int mode_count, preferred_width, preferred_height, scale_min, scale_current, scale_max;
-    int active;
+    int active, unscaled;
     int is_held, held_primary;
 } display_t;
 
@@ -114,6 +116,7 @@ static int display_count, loaded, primary, cloned;
 int winstub_reset(const char *path)
 {
     char fallback[4096], line[2048], tech[32], modes[1024];
+    int fields;
     FILE *file;
     Dl_info info;
 
@@ -130,11 +133,12 @@ int winstub_reset(const char *path)
     while (fgets(line, sizeof line, file) && display_count < 16) {
         display_t *d = &displays[display_count];
         memset(d, 0, sizeof *d);
-        if (line[0] == '#' || sscanf(line, "%63s %31s %u %63s %d %d %d %d %d %d %1023s %dx%d %d,%d,%d",
+        if (line[0] == '#' || (fields = sscanf(line, "%63s %31s %u %63s %d %d %d %d %d %d %1023s %dx%d %d,%d,%d",
                 d->name, tech, &d->product, d->monitor_id, &d->now.width, &d->now.height, &d->rate, &d->now.x, &d->now.y,
                 &d->now.orientation, modes, &d->preferred_width, &d->preferred_height,
-                &d->scale_min, &d->scale_current, &d->scale_max) != 16)
+                &d->scale_min, &d->scale_current, &d->scale_max)) < 13)
             continue;
+        d->unscaled = fields < 16;
         d->tech = !strcmp(tech, "internal") ? TECH_INTERNAL : !strcmp(tech, "hdmi") ? 5
             : !strcmp(tech, "displayport") ? 10 : !strcmp(tech, "miracast") ? 15 : (uint32_t)strtoul(tech, NULL, 0);
         d->now.orientation /= 90;
@@ -216,6 +220,8 @@ int QueryDisplayConfig(uint32_t flags, int *path_count, path_t *paths, int *mode
 {
     int needed_paths, needed_modes, p = 0, m = 0, shared = -1;
     GetDisplayConfigBufferSizes(flags, &needed_paths, &needed_modes);
+    /* Only a database-current query reports the topology; the others take none. */
+    if (!(flags & QDC_DATABASE_CURRENT) != !topology_id) return ERROR_INVALID_PARAMETER;
     if (*path_count < needed_paths || *mode_count < needed_modes) return ERROR_INSUFFICIENT_BUFFER;
     for (int i = 0; i < display_count; i++) {
         const display_t *d = &displays[i];
@@ -261,7 +267,7 @@ int QueryDisplayConfig(uint32_t flags, int *path_count, path_t *paths, int *mode
     }
     *path_count = p;
     *mode_count = m;
-    *topology_id = topology();
+    if (topology_id) *topology_id = topology();
     return ERROR_SUCCESS;
 }
 
@@ -305,7 +311,7 @@ int DisplayConfigGetDeviceInfo(header_t *h)
     }
     case 0xFFFFFFFD: {
         scale_get_t *r = (scale_get_t *)h;
-        if (h->size != sizeof *r || !(d = by_source(h))) return ERROR_INVALID_PARAMETER;
+        if (h->size != sizeof *r || !(d = by_source(h)) || d->unscaled) return ERROR_INVALID_PARAMETER;
         r->min = d->scale_min;
         r->current = d->scale_current;
         r->max = d->scale_max;
@@ -320,7 +326,7 @@ int DisplayConfigSetDeviceInfo(header_t *h)
     scale_set_t *r = (scale_set_t *)h;
     display_t *d;
     load();
-    if (h->type != 0xFFFFFFFC || h->size != sizeof *r || !(d = by_source(h)) || r->scale < d->scale_min || r->scale > d->scale_max)
+    if (h->type != 0xFFFFFFFC || h->size != sizeof *r || !(d = by_source(h)) || d->unscaled || r->scale < d->scale_min || r->scale > d->scale_max)
         return ERROR_INVALID_PARAMETER;
     d->scale_current = r->scale;
     return ERROR_SUCCESS;
@@ -409,7 +415,17 @@ int SetDisplayConfig(int path_count, const path_t *paths, int mode_count, const 
     if (!any) return ERROR_INVALID_PARAMETER;
     for (int i = 0; i < display_count; i++) displays[i].active = want[i];
     keep_primary();
-    if (flags & SDC_USE_SUPPLIED_DISPLAY_CONFIG) return ERROR_SUCCESS;
+    if (flags & SDC_USE_SUPPLIED_DISPLAY_CONFIG) {
+        /* An active path takes the size and position of its source mode, as supplied. */
+        for (int i = 0; i < path_count; i++) {
+            uint32_t m = paths[i].source.mode_idx;
+            if (!(paths[i].flags & PATH_ACTIVE) || !modes || m >= (uint32_t)mode_count || modes[m].type != 1) continue;
+            setting_t *now = &by_target(&paths[i].target.adapter, paths[i].target.id)->now;
+            now->width = modes[m].u.source.width, now->height = modes[m].u.source.height;
+            now->x = modes[m].u.source.x, now->y = modes[m].u.source.y;
+        }
+        return ERROR_SUCCESS;
+    }
     /* A topology lays the active displays out side by side from the primary one at (0, 0). */
     cloned = !!(flags & SDC_TOPOLOGY_CLONE);
     int x = displays[primary].now.width;

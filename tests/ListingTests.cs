@@ -70,5 +70,15 @@ namespace Quavilor.SecondScreen.Display.Tests
             Assert.Equal(150, second.RecommendedScale);
             Assert.Equal(150, second.Scale);
         }
+
+        [Fact]
+        public void ReportsNoScalesWhereTheScaleCannotBeRead()
+        {
+            var second = StandIn.Displays(StandIn.Laptop, StandIn.Tablet.Replace(" -2,0,4", ""))[1];
+
+            Assert.Empty(second.Scales);
+            Assert.Equal(0, second.RecommendedScale);
+            Assert.Equal(0, second.Scale);
+        }
     }
 }
