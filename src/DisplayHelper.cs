@@ -610,9 +610,9 @@ namespace Quavilor.SecondScreen.Display
                     {
                         diag.Log.Write($"ChangePosition index = {i}");
 
-                        var displayConfigPathInfo = new DisplaySettings(pathInfos[i], false);
+                        var displaySettings = new DisplaySettings(pathInfos[i], false);
                         
-                        displayConfigPathInfo.ChangePosition(new Point(displayConfigPathInfo.Position.X - offset.X, displayConfigPathInfo.Position.Y - offset.Y));
+                        displaySettings.ChangePosition(new Point(displaySettings.Position.X - offset.X, displaySettings.Position.Y - offset.Y));
                     }
                 }
 

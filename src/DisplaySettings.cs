@@ -157,9 +157,9 @@ namespace Quavilor.SecondScreen.Display
             return true;
         }
 
-        bool IsWidthHeightExchangeRequired(DisplayOrientation tartgetOrientation)
+        bool IsWidthHeightExchangeRequired(DisplayOrientation targetOrientation)
         {
-            return ((int)tartgetOrientation + (int)Orientation) % 2 == 1;
+            return ((int)targetOrientation + (int)Orientation) % 2 == 1;
         }
 
         void ExchangeWidthHeight()

@@ -73,8 +73,8 @@ namespace Quavilor.SecondScreen.Display
 
             try
             {
-                using (var hklm = OpenView(RegistryHive.Users))
-                using (var monitorKey = hklm.CreateSubKey(monitorSubkey))
+                using (var hku = OpenView(RegistryHive.Users))
+                using (var monitorKey = hku.CreateSubKey(monitorSubkey))
                 {
                     monitorKey.SetValue(DpiValueName, scaleIndex, RegistryValueKind.DWord);
                 }
