@@ -86,7 +86,7 @@ namespace Quavilor.SecondScreen.Display
             var secondDisplaySettings = new DisplaySettings(secondScreenPathInfo, false);
             if (secondDisplaySettings.Resolution.Height * 16 == secondDisplaySettings.Resolution.Width * 10)
             {
-                diag.Log.Write($"The display resolution is already 16:10 ratio.");
+                diag.Log.Write("The display resolution is already 16:10 ratio.");
                 return true;
             }
 
@@ -189,9 +189,8 @@ namespace Quavilor.SecondScreen.Display
             monitorPathInfos.Clear();
 
             var monitorNumber = 1;
-            foreach (var item in pathInfos)
+            foreach (var pathInfo in pathInfos)
             {
-                var pathInfo = item;
                 diag.Log.Write($"outputTechnology = {pathInfo.targetInfo.outputTechnology}");
 
                 var monitor = CreateDisplayMonitorInfo(pathInfo.targetInfo.modeInfoIdx);
@@ -260,10 +259,8 @@ namespace Quavilor.SecondScreen.Display
             var displayConfigPathInfos = pathInfos.ToList().OrderByDescending(x => x.targetInfo.outputTechnology);
             var secondScreenConfigPathInfos = new List<DisplayConfigPathInfo>();
 
-            foreach (var item in displayConfigPathInfos)
+            foreach (var displayConfigPathInfo in displayConfigPathInfos)
             {
-                var displayConfigPathInfo = item;
-
                 // 두번째 화면은 제일 마지막으로 처리한다.
                 if (displayConfigPathInfo.targetInfo.outputTechnology == DisplayConfigVideoOutputTechnology.Miracast)
                 {
@@ -360,7 +357,7 @@ namespace Quavilor.SecondScreen.Display
                 IsMiracast = isMiracast,
                 IsSecondScreen = isSecondScreen,
                 IsLocalPc = isLocalPc,
-                IsOneUI511OrHigher = !(displayConfigTargetDeviceName.EDIDProductCodeID == NotSupportedEdidProductCodeId),
+                IsOneUI511OrHigher = displayConfigTargetDeviceName.EDIDProductCodeID != NotSupportedEdidProductCodeId,
                 RecommendedResolution = displaySettings.RecommendedResolution,
                 Resolutions = displaySettings.Resolutions,
                 Scales = scaleSettings.Scales,
@@ -368,8 +365,7 @@ namespace Quavilor.SecondScreen.Display
                 Scale = scaleSettings.Scale
             };
 
-            var deviceType = GetDisplayDeviceType(monitor);
-            monitor.DeviceType = deviceType;
+            monitor.DeviceType = GetDisplayDeviceType(monitor);
 
             return monitor;
         }

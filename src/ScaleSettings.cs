@@ -89,7 +89,7 @@ namespace Quavilor.SecondScreen.Display
         /// </summary>
         private void UpdateScaleSettings()
         {
-            Log.Write(Invariant($"(+)"));
+            Log.Write("(+)");
 
             try
             {
@@ -128,7 +128,7 @@ namespace Quavilor.SecondScreen.Display
                 Log.Write(Invariant($"Exception : {ex.Message}"));
             }
 
-            Log.Write($"(-)");
+            Log.Write("(-)");
         }
 
         /// <summary>
