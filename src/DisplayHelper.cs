@@ -233,7 +233,7 @@ namespace Quavilor.SecondScreen.Display
 
             result = NativeDisplay.QueryDisplayConfig(QueryDisplayFlags.DatabaseCurrent, ref pathsCount, pathInfos, ref modesCount, modeInfos, ref currentTopology);
             diag.Log.Write($"currentTopology =  {currentTopology}");
-            if (result != 0)
+            if (result != NativeDisplay.ERROR_SUCCESS)
             {
                 diag.Log.Write($"result = {result}");
                 return;

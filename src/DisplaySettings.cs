@@ -38,7 +38,7 @@ namespace Quavilor.SecondScreen.Display
 
             CurrentSettings = new DEVMODE();
 
-            if (!NativeDisplay.EnumDisplaySettings(ViewGdiDeviceName, -1, ref CurrentSettings))
+            if (!NativeDisplay.EnumDisplaySettings(ViewGdiDeviceName, NativeDisplay.ENUM_CURRENT_SETTINGS, ref CurrentSettings))
             {
                 Log.Write("EnumDisplaySettings failed");
                 return;

@@ -606,7 +606,7 @@ namespace Quavilor.SecondScreen.Display
     {
         public int cb;
 
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = NativeDisplay.CCHDEVICENAME)]
         public string DeviceName;
 
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
